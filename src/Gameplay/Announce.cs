@@ -32,7 +32,7 @@ namespace StarbornBreeding.Gameplay
         /// The message goes to everybody (target 0). The distance check is done by each receiver.
         /// The write order must match the read order in RPC_LuckyBirth.
         /// </summary>
-        public static void Send(Vector3 pos, string nameToken, int stars, int gained, bool egg)
+        public static void Send(Vector3 pos, string nameToken, int stars, int gained, bool egg = false)
         {
             // Registration happens before sending, so the sender's own copy finds a handler.
             Register();
