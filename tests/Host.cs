@@ -37,6 +37,11 @@ namespace StarbornBreeding.Tests
             var me = new GameObject("Player");
             me.AddComponent<ZNetView>();
             Player.m_localPlayer = me.AddComponent<Player>();
+            // The level-up effects, one of them networked.
+            var playerPrefab = new GameObject("Player");
+            playerPrefab.SetActive(false);
+            playerPrefab.AddComponent<Player>().m_skillLevelupEffects.m_effectPrefabs = new[] { Effect("vfx_levelup", false), Effect("sfx_levelup", true) };
+            ZNetScene.instance.m_prefabs.Add(playerPrefab);
 
             Wolf = Creature("Wolf", "$enemy_wolf", 1f, 1.1f, 1.2f);
             Cub = Creature("Wolf_cub", "$enemy_wolfcub", 1f);
@@ -53,6 +58,17 @@ namespace StarbornBreeding.Tests
         }
 
         public static void Ensure() { }
+
+        private static EffectList.EffectData Effect(string name, bool networked)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            if (networked) go.AddComponent<ZNetView>();
+            return new EffectList.EffectData { m_prefab = go };
+        }
+
+        public static int Count(string name) =>
+            UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == name);
 
         // An inactive prefab with a model child ("Visual") sized by a level table.
         private static GameObject Creature(string name, string token, float model, params float[] table)

@@ -60,8 +60,11 @@ namespace StarbornBreeding.Tests
         [Fact]
         public void Announce_ShowsWithinRangeOnly_InTheChosenLanguage()
         {
+            int glow = Host.Count("vfx_levelup(Clone)"), chime = Host.Count("sfx_levelup(Clone)");
             Host.Birth(Host.Spawn(Host.Wolf, new Vector3(30, 0, 0)));
             Assert.StartsWith("The Norns smile on your herd\n", MessageHud.instance.m_messageCenterText.text);
+            // The level-up effects, without the networked one.
+            Assert.Equal((glow + 1, chime), (Host.Count("vfx_levelup(Clone)"), Host.Count("sfx_levelup(Clone)")));
 
             MessageHud.instance.m_messageCenterText.text = "";
             Host.Birth(Host.Spawn(Host.Wolf, new Vector3(90, 0, 0)));

@@ -121,15 +121,15 @@ namespace StarbornBreeding.Tests
         }
 
         [Theory]
-        // tamed, due, ChanceOneIn, table, repeat, MaxStars, mother's level -> young's level, blessing, rolled
-        [InlineData(false, true, 1, "", false, 2, 1, 1, 0, false)]
-        [InlineData(true, true, 0, "", false, 2, 1, 1, 0, false)]
-        [InlineData(true, true, 1, "", false, 2, 3, 3, 0, false)]
-        [InlineData(true, true, 1, "Wolf:0", false, 2, 1, 1, 0, false)]
-        [InlineData(true, true, 0, "Wolf_cub:1", false, 2, 1, 2, 1, true)]
-        [InlineData(true, true, 1, "", true, 2, 1, 3, 2, true)]
-        [InlineData(true, true, 1, "", true, 4, 2, 5, 3, true)]
-        public void BirthLuck_RollsOnlyForTamedDueBirthsWithChanceAndRoom(bool tamed, bool due, int oneIn, string table, bool repeat,
+        // tamed, ChanceOneIn, table, repeat, MaxStars, mother's level -> young's level, blessing, rolled
+        [InlineData(false, 1, "", false, 2, 1, 1, 0, false)]
+        [InlineData(true, 0, "", false, 2, 1, 1, 0, false)]
+        [InlineData(true, 1, "", false, 2, 3, 3, 0, false)]
+        [InlineData(true, 1, "Wolf:0", false, 2, 1, 1, 0, false)]
+        [InlineData(true, 0, "Wolf_cub:1", false, 2, 1, 2, 1, true)]
+        [InlineData(true, 1, "", true, 2, 1, 3, 2, true)]
+        [InlineData(true, 1, "", true, 4, 2, 5, 3, true)]
+        public void BirthLuck_RollsOnlyForTamedDueBirthsWithChanceAndRoom(bool tamed, int oneIn, string table, bool repeat,
             int maxStars, int motherLevel, int level, int blessing, bool rolled)
         {
             (Cfg.ChanceOneIn.Value, Cfg.ChancePerAnimal.Value, Cfg.LuckCanRepeat.Value, Cfg.MaxStars.Value) = (oneIn, table, repeat, maxStars);

@@ -155,8 +155,6 @@ public static class Time
     private static readonly Stopwatch clock = Stopwatch.StartNew();
 
     public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-    public static float deltaTime => 0.02f;
-    public static float time => frameCount * deltaTime;
     public static int frameCount { get; internal set; }
 
 #pragma warning disable CA2255
@@ -193,11 +191,6 @@ public static class Application
 
 public static class Debug
 {
-    public static void Log(object message) => Application.Report(Text(message), "", LogType.Log);
-    public static void LogWarning(object message) => Application.Report(Text(message), "", LogType.Warning);
-    public static void LogError(object message) => Application.Report(Text(message), "", LogType.Error);
     public static void LogException(Exception exception) =>
         Application.Report(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-
-    private static string Text(object message) => message?.ToString() ?? "Null";
 }

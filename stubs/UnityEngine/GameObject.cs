@@ -166,8 +166,6 @@ public class Transform : Component
     public Vector3 lossyScale => parentT is null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
     public Vector3 forward => rotation * Vector3.forward;
     public Transform parent { get => parentT; set => SetParent(value); }
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
 
     public void SetParent(Transform p) => SetParent(p, true);
 

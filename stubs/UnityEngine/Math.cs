@@ -11,7 +11,6 @@ public struct Vector2
     public Vector2(float x, float y) { this.x = x; this.y = y; }
 
     public static Vector2 zero => new Vector2(0, 0);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3
@@ -31,7 +30,6 @@ public struct Vector3
     public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     internal static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     internal static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
@@ -118,8 +116,6 @@ public struct Quaternion
         Vector3 t = Vector3.Cross(u, v) * 2;
         return v + t * q.w + Vector3.Cross(u, t);
     }
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 public struct Pose
@@ -161,7 +157,6 @@ public struct Bounds
 
     public Vector3 center { get => c; set => c = value; }
     public Vector3 size { get => e * 2; set => e = value * 0.5f; }
-    public Vector3 extents { get => e; set => e = value; }
     public Vector3 min => c - e;
     public Vector3 max => c + e;
 
@@ -177,8 +172,6 @@ public struct Bounds
         Encapsulate(bounds.min);
         Encapsulate(bounds.max);
     }
-
-    public override string ToString() => "Center: " + c + ", Extents: " + e;
 }
 
 public static class Mathf
@@ -188,34 +181,20 @@ public static class Mathf
     public const float Rad2Deg = 180f / PI;
 
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-    public static float Clamp01(float value) => Clamp(value, 0, 1);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Asin(float f) => MathF.Asin(f);
     public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Round(float f) => MathF.Round(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-    public static bool Approximately(float a, float b) =>
-        MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8);
 }
 
 public static class Random
 {
-    private static System.Random rng = new System.Random();
+    private static readonly System.Random rng = new System.Random();
 
     // 0 and 1 can both come out.
     public static float value => (float)Math.Min(1.0, rng.Next(0, int.MaxValue) / (double)(int.MaxValue - 1));
-    public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-    public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
-    public static void InitState(int seed) => rng = new System.Random(seed);
 }

@@ -164,8 +164,6 @@ public class Object
         else obj.destroyed = true;
     }
 
-    public static void DestroyImmediate(Object obj) => Destroy(obj);
-
     private static void Kill(GameObject go)
     {
         go.dying = true;
