@@ -122,6 +122,8 @@ namespace StarbornBreeding.Tests
             inv.AddItem(Host.EggData(2, 1));
             inv.AddItem(Host.EggData(2, 0));
             Assert.Equal(new[] { (2, 0), (1, 1) }, inv.GetAllItems().Select(i => (i.m_stack, Blessing.Of(i))));
+            Assert.False(Host.EggData(2, 1).IsSameType(Host.EggData(2, 0)));
+            Assert.True(Host.EggData(2, 1).IsSameType(Host.EggData(2, 1)));
 
             ItemDrop lucky = UnityEngine.Object.Instantiate(Host.Egg, new Vector3(0, 0, 10), Quaternion.identity).GetComponent<ItemDrop>();
             Blessing.Mark(lucky.m_itemData, 1);
@@ -133,11 +135,12 @@ namespace StarbornBreeding.Tests
         [Fact]
         public void EggRecipes_CountEveryQuality_AndSpendOrdinaryEggsFirst()
         {
-            var recipe = new Recipe { m_resources = new[] { new Piece.Requirement { m_resItem = Host.Egg.GetComponent<ItemDrop>(), m_amount = 2 } } };
+            var recipe = new Recipe { m_resources = new[] { new Piece.Requirement { m_resItem = Host.Egg.GetComponent<ItemDrop>(), m_amount = 3 } } };
             Inventory inv = Player.m_localPlayer.GetInventory();
             inv.AddItem(Host.EggData(2, 1));
             inv.AddItem(Host.EggData(2, 0));
             inv.AddItem(Host.EggData(1, 0));
+            // The game alone sees two eggs of one quality.
             Assert.True(Player.m_localPlayer.HaveRequirementItems(recipe, false, 1, 1));
 
             recipe.m_resources[0].m_amount = 1;

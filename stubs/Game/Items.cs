@@ -109,12 +109,10 @@ public class Inventory
 {
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
-    private readonly string m_name;
     private readonly int m_width, m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

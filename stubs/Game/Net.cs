@@ -168,8 +168,7 @@ public static class Utils
         return clone < 0 ? name : name.Substring(0, clone);
     }
 
-    public static string SaveDataPath { get; private set; }
-    public static void SetSaveDataPath(string path) { SaveDataPath = path; }
+    public static void SetSaveDataPath(string path) { }
 
     public static float DistanceXZ(Vector3 a, Vector3 b) => Mathf.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
 
