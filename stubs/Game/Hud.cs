@@ -28,7 +28,6 @@ public class Localization
     public static Localization instance => s_instance ??= new Localization();
 
     public void SetLanguage(string language) { m_language = language; }
-    public string GetSelectedLanguage() => m_language;
 
     public void AddWord(string language, string key, string text)
     {

@@ -17,7 +17,7 @@ public class FejdStartup : MonoBehaviour
 
 public static class FileHelpers
 {
-    public enum FileSource { Legacy, Local, Cloud }
+    public enum FileSource { Legacy }
 }
 
 public class World
