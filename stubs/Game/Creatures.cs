@@ -194,12 +194,11 @@ public class Procreation : MonoBehaviour
 // Puts the grown creature in place of the one that grew up or hatched.
 internal static class Grow
 {
-    public static Character Replace(GameObject grownPrefab, Transform at, bool tamed, int level)
+    public static void Replace(GameObject grownPrefab, Transform at, bool tamed, int level)
     {
         Character grown = UnityEngine.Object.Instantiate(grownPrefab, at.position, at.rotation).GetComponent<Character>();
         if (tamed) grown.SetTamed(true);
         grown.SetLevel(level);
-        return grown;
     }
 }
 
