@@ -756,6 +756,12 @@ namespace StarbornBreeding.Dev
             }
         }
 
+        /// <summary>
+        /// Every coroutine of the run goes through Safe, so an exception in a nested step such as
+        /// Rate or Family counts as a failure and the step waiting on it resumes instead of hanging.
+        /// </summary>
+        private new Coroutine StartCoroutine(IEnumerator routine) => base.StartCoroutine(Safe(routine));
+
         private void Flush() => System.IO.File.WriteAllLines(System.IO.Path.Combine(_out, "report.txt"), _report);
 
         /// <summary>Writes down the breeding, growth, egg, effect and model data of the game's prefabs.</summary>
