@@ -285,7 +285,7 @@ namespace StarbornBreeding.Dev
             string plainHover = wolfCub0 != null ? wolfCub0.GetComponent<Tameable>().GetHoverText() : "";
             Check(!Plain(plainHover).Contains(Lang.T("sb_blessed_1")), "ordinary wolf hover has no blessing: " + Plain(plainHover));
             Cfg.ShowBlessing.Value = false;
-            Check(!Plain(wolfCub.GetComponent<Tameable>().GetHoverText()).Contains(Plain(Blessing.Line(1))), "ShowBlessing off hides the line");
+            Check(wolfCub != null && !Plain(wolfCub.GetComponent<Tameable>().GetHoverText()).Contains(Plain(Blessing.Line(1))), "ShowBlessing off hides the line");
             Cfg.ShowBlessing.Value = true;
 
             // The hen: the lucky egg is a quality-2 ChickenEgg and stays blessed in its ZDO.
