@@ -414,7 +414,7 @@ namespace StarbornBreeding.Dev
         /// </summary>
         private IEnumerator Pictures(Player p, Vector3 c, Character mother, Character lucky, Character twice, Character plain)
         {
-            var shown = new Character[] { plain, lucky, twice };
+            var shown = new Character[] { mother, lucky, twice };
             Vector3 row = c + new Vector3(0, 0, 5);
             // Other creatures near the paddock would stand in the pictures.
             foreach (Character old in Character.GetAllCharacters().ToList())
