@@ -126,11 +126,11 @@ public static class StarSizes
                 // Past the table only animals with resizing on are extended; all others keep the
                 // game's size.
                 if (!animal || !resize) return;
-                float innovation = tableLength > 0 ? StarSize.Relative(le.m_levelSetups[tableLength - 1].m_scale, baseScale) : 1f;
-                float heir = tableLength > 1 ? StarSize.Relative(le.m_levelSetups[tableLength - 2].m_scale, baseScale) : 1f;
+                float last = tableLength > 0 ? StarSize.Relative(le.m_levelSetups[tableLength - 1].m_scale, baseScale) : 1f;
+                float previous = tableLength > 1 ? StarSize.Relative(le.m_levelSetups[tableLength - 2].m_scale, baseScale) : 1f;
                 // level - tableLength is the number of stars past the table: a 2-entry table at
                 // level 4 gives 2. A missing entry counts as 1.
-                float beyond = StarSize.Beyond(innovation, heir, level - tableLength, minStep);
+                float beyond = StarSize.Beyond(last, previous, level - tableLength, minStep);
                 current = baseScale * StarSize.Grown(beyond, level, growth, minStep);
             }
             else
