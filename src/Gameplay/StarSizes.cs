@@ -85,15 +85,14 @@ public static class StarSizes
         if (model == null) return;
 
         // The game counts the first level as 1; the stars above it are what is sized here.
-        int parent = c.GetLevel();
+        int level = c.GetLevel();
         // Level 1 gives 0 stars and level 3 gives 2; anything below 1 also gives 0.
-        int level = Math.Max(0, parent - 1);
+        int stars = Math.Max(0, level - 1);
         bool animal = IsAnimal(c);
         bool main = model == c.transform;
 
-        // | binds before &&, so this reads level == 0 && (le == null || main): an unstarred
-        // creature still goes on when its LevelEffects sizes a child.
-        if (level == 0 && le == null | main) return;
+        // An unstarred creature still goes on when its LevelEffects sizes a child.
+        if (stars == 0 && (le == null || main)) return;
 
         float baseScale = BaseOf(c, model);
         string prefabName = Utils.GetPrefabName(c.gameObject);
@@ -105,14 +104,14 @@ public static class StarSizes
         {
             // No scale table, but a growth line.
             float young = YoungToAdult.TryGetValue(prefabName, out float ta) ? ta : DefaultYoungToAdult;
-            current = StarSize.Young(baseScale, young, level, Cfg.YoungCatchUp.Value);
+            current = StarSize.Young(baseScale, young, stars, Cfg.YoungCatchUp.Value);
         }
         else
         {
             int tableLength = le != null && le.m_levelSetups != null ? le.m_levelSetups.Count : 0;
-            // True only when the table has an entry for this star: level 2 needs at least 2
+            // True only when the table has an entry for this star: 2 stars need at least 2
             // entries.
-            bool hasLevel = le != null && level > 0 && tableLength >= level;
+            bool hasLevel = le != null && stars > 0 && tableLength >= stars;
             bool resize = Cfg.FixStarSizes.Value;
             // With resizing off, only animals are sized further.
             if (!resize && !animal) return;
@@ -121,32 +120,32 @@ public static class StarSizes
             float minStep = animal ? Cfg.MinStarStep.Value : 0f;
 
             // Past the end of the level table: carry on from its last two steps.
-            if (le != null && level > 0 && !hasLevel)
+            if (le != null && stars > 0 && !hasLevel)
             {
                 // Past the table only animals with resizing on are extended; all others keep the
                 // game's size.
                 if (!animal || !resize) return;
                 float last = tableLength > 0 ? StarSize.Relative(le.m_levelSetups[tableLength - 1].m_scale, baseScale) : 1f;
                 float previous = tableLength > 1 ? StarSize.Relative(le.m_levelSetups[tableLength - 2].m_scale, baseScale) : 1f;
-                // level - tableLength is the number of stars past the table: a 2-entry table at
-                // level 4 gives 2. A missing entry counts as 1.
-                float beyond = StarSize.Beyond(last, previous, level - tableLength, minStep);
-                current = baseScale * StarSize.Grown(beyond, level, growth, minStep);
+                // stars - tableLength is the number of stars past the table: a 2-entry table at
+                // 4 stars gives 2. A missing entry counts as 1.
+                float beyond = StarSize.Beyond(last, previous, stars - tableLength, minStep);
+                current = baseScale * StarSize.Grown(beyond, stars, growth, minStep);
             }
             else
             {
                 // Entries start at the first star: level 3 has 2 stars and reads index 1, which
                 // lies inside the table because hasLevel holds.
                 current = StarSize.Adult(
-                    hasLevel ? le.m_levelSetups[parent - 2].m_scale : 1f,
-                    baseScale, level, growth, minStep,
+                    hasLevel ? le.m_levelSetups[level - 2].m_scale : 1f,
+                    baseScale, stars, growth, minStep,
                     resize || !hasLevel);
             }
         }
 
         // The body itself is the model: keep the size the game gives it for the world settings.
         if (main)
-            current *= StarSizes.WorldSize(c);
+            current *= WorldSize(c);
 
         // Within 0.0005 the scale is left untouched, so repeated calls don't rewrite it: 1.2
         // against 1.2003 stays as it is.
