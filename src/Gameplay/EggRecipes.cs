@@ -54,12 +54,10 @@ public static class EggRecipes
             else
             {
                 // Whichever quality of this one is carried decides how much of it is here.
-                int maxHere = 0;
                 // The counts are not summed: 3 carried at quality 1 and 2 at quality 2 gives 3,
                 // not 5.
                 for (int q = 1; q <= r.m_resItem.m_itemData.m_shared.m_maxQuality; q++)
-                    maxHere = Math.Max(maxHere, inv.CountItems(name, q));
-                have = maxHere;
+                    have = Math.Max(have, inv.CountItems(name, q));
             }
 
             // With only one ingredient required, the first that suffices settles it; otherwise the
