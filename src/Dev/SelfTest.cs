@@ -256,15 +256,15 @@ namespace StarbornBreeding.Dev
             Set(1, false, "", 2);
 
             // Other animals that give birth to their young get the same lucky star.
-            foreach (var (prefab, follower) in new[] { ("Boar", "Boar_piggy"), ("Lox", "Lox_Calf"), ("Moose", "Moose_calf"), ("Wolfborn1", "Wolf_cub") })
+            foreach (var (prefab, youngName) in new[] { ("Boar", "Boar_piggy"), ("Lox", "Lox_Calf"), ("Moose", "Moose_calf"), ("Wolfborn1", "Wolf_cub") })
             {
                 // Animals not among the loaded prefabs are noted and skipped rather than failed.
                 if (ZNetScene.instance.GetPrefab(prefab) == null) { Note(prefab + " not in this pack, skipped"); continue; }
-                Born follower_ = Birth(prefab, 1, paddock + new Vector3(-8, 0, 6));
-                Check(follower_.Name == follower && follower_.Level == 2 && follower_.Mark == 1,
-                    $"{prefab}: {follower_.Name} level {follower_.Level} blessing {follower_.Mark} (must be {follower}, 2, 1)");
-                Remove(follower_.Young);
-                Remove(follower_.Parent);
+                Born born = Birth(prefab, 1, paddock + new Vector3(-8, 0, 6));
+                Check(born.Name == youngName && born.Level == 2 && born.Mark == 1,
+                    $"{prefab}: {born.Name} level {born.Level} blessing {born.Mark} (must be {youngName}, 2, 1)");
+                Remove(born.Young);
+                Remove(born.Parent);
             }
 
             // The newborns then grow up with the stars they were born with.
@@ -1083,8 +1083,8 @@ namespace StarbornBreeding.Dev
             // A bear only outgrows its cap when a mod has made it tame-able.
             bool tame = made[2] != null && made[2].GetComponent<Tameable>() != null;
             // Only a tame-able bear grows past the cap, with root 1.7. A wild one stays at 1.0.
-            float bearEym = tame ? 1.7f : 1.0f;
-            Check(Mathf.Abs(RootScale(made[2]) - bearEym) < 0.01f, $"a 3-star bear: root {RootScale(made[2]):0.00} (must be {bearEym:0.00}; {(tame ? "tame-able with Bear Riding, keeps growing" : "a wild monster without Bear Riding, as in the game")})");
+            float bearRoot = tame ? 1.7f : 1.0f;
+            Check(Mathf.Abs(RootScale(made[2]) - bearRoot) < 0.01f, $"a 3-star bear: root {RootScale(made[2]):0.00} (must be {bearRoot:0.00}; {(tame ? "tame-able with Bear Riding, keeps growing" : "a wild monster without Bear Riding, as in the game")})");
             Check(Mathf.Abs(VisualScale(made[3]) - 1.30f) < 0.01f, $"a 3-star moose keeps growing: model {VisualScale(made[3]):0.00} (must be 1.30)");
             foreach (var c in made) Remove(c);
             made.Clear();
