@@ -146,7 +146,7 @@ namespace StarbornBreeding.Dev
             ItemDrop.ItemData plain = blessed.Clone();
             // Dropping the blessing's custom data gives an ordinary egg of the same quality. Both
             // eggs start as single items.
-            plain.m_customData.Remove("zap.starbornbreeding.luck");
+            plain.m_customData.Remove(Blessing.ItemKey);
             plain.m_stack = 1;
             ItemDrop.ItemData lucky = blessed.Clone();
             lucky.m_stack = 1;
