@@ -271,21 +271,21 @@ namespace StarbornBreeding.Dev
             yield return null;
             // The frame yielded just before lets the cubs' Growup start, and GrowUp refuses a
             // young whose Growup has not started.
-            Character wolfCub = GrowUp(wolf.Young);
-            Check(wolfCub != null && Utils.GetPrefabName(wolfCub.gameObject) == "Wolf", $"lucky cub grew into {(wolfCub ? Utils.GetPrefabName(wolfCub.gameObject) : "nothing")} (must be Wolf)");
-            Check(wolfCub != null && wolfCub.GetLevel() == 2 && Blessing.Of(wolfCub) == 1, $"grown wolf level {wolfCub?.GetLevel()} blessing {Blessing.Of(wolfCub)} (must be 2 and 1)");
-            Character wolfCub2 = GrowUp(twice.Young);
-            Check(wolfCub2 != null && wolfCub2.GetLevel() == 3 && Blessing.Of(wolfCub2) == 2, $"twice lucky grown wolf level {wolfCub2?.GetLevel()} blessing {Blessing.Of(wolfCub2)} (must be 3 and 2)");
-            Character wolfCub0 = GrowUp(capped.Young);
-            Check(wolfCub0 != null && Blessing.Of(wolfCub0) == 0, $"ordinary cub grown: blessing {Blessing.Of(wolfCub0)} (must be 0)");
+            Character luckyWolf = GrowUp(wolf.Young);
+            Check(luckyWolf != null && Utils.GetPrefabName(luckyWolf.gameObject) == "Wolf", $"lucky cub grew into {(luckyWolf ? Utils.GetPrefabName(luckyWolf.gameObject) : "nothing")} (must be Wolf)");
+            Check(luckyWolf != null && luckyWolf.GetLevel() == 2 && Blessing.Of(luckyWolf) == 1, $"grown wolf level {luckyWolf?.GetLevel()} blessing {Blessing.Of(luckyWolf)} (must be 2 and 1)");
+            Character twiceWolf = GrowUp(twice.Young);
+            Check(twiceWolf != null && twiceWolf.GetLevel() == 3 && Blessing.Of(twiceWolf) == 2, $"twice lucky grown wolf level {twiceWolf?.GetLevel()} blessing {Blessing.Of(twiceWolf)} (must be 3 and 2)");
+            Character plainWolf = GrowUp(capped.Young);
+            Check(plainWolf != null && Blessing.Of(plainWolf) == 0, $"ordinary cub grown: blessing {Blessing.Of(plainWolf)} (must be 0)");
 
             // The blessing reads on the creature's hover.
-            string hover = wolfCub != null ? wolfCub.GetComponent<Tameable>().GetHoverText() : "";
+            string hover = luckyWolf != null ? luckyWolf.GetComponent<Tameable>().GetHoverText() : "";
             Check(Plain(hover).Contains(Plain(Blessing.Line(1))), "grown wolf hover: " + Plain(hover));
-            string plainHover = wolfCub0 != null ? wolfCub0.GetComponent<Tameable>().GetHoverText() : "";
+            string plainHover = plainWolf != null ? plainWolf.GetComponent<Tameable>().GetHoverText() : "";
             Check(!Plain(plainHover).Contains(Lang.T("sb_blessed_1")), "ordinary wolf hover has no blessing: " + Plain(plainHover));
             Cfg.ShowBlessing.Value = false;
-            Check(wolfCub != null && !Plain(wolfCub.GetComponent<Tameable>().GetHoverText()).Contains(Plain(Blessing.Line(1))), "ShowBlessing off hides the line");
+            Check(luckyWolf != null && !Plain(luckyWolf.GetComponent<Tameable>().GetHoverText()).Contains(Plain(Blessing.Line(1))), "ShowBlessing off hides the line");
             Cfg.ShowBlessing.Value = true;
 
             // The hen: the lucky egg is a quality-2 ChickenEgg and stays blessed in its ZDO.
@@ -360,11 +360,11 @@ namespace StarbornBreeding.Dev
             // "levelup". After 12 s none may be left.
             int left = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.parent == null && t.name.Contains("levelup"));
             Check(left == 0, $"glow and chime objects left after 12 s: {left} (must be 0)");
-            yield return StartCoroutine(Compat(paddock, wolfCub));
+            yield return StartCoroutine(Compat(paddock, luckyWolf));
             // Restores the settings read at the start. It comes after the compatibility checks
             // because the feeding-bowl check changes them again.
             Set(_oneIn, _repeat, _table, _max);
-            yield return StartCoroutine(Pictures(p, paddock, wolf.Parent, wolfCub, wolfCub2, wolfCub0));
+            yield return StartCoroutine(Pictures(p, paddock, wolf.Parent, luckyWolf, twiceWolf, plainWolf));
             yield return StartCoroutine(StarSizesScene(p, paddock));
             Note($"births rolled {BirthLuck.Rolls}, lucky {BirthLuck.Lucky}");
         }
